@@ -45,7 +45,7 @@ namespace Microsoft.Web.WebView2.Core {
   }
 
   public class CoreWebView2Deferral {
-    internal readonly TaskCompletionSource<bool> Done = new TaskCompletionSource<bool>();
+    internal readonly TaskCompletionSource<bool> Done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
     public void Complete() { Done.TrySetResult(true); }
   }
 
