@@ -260,7 +260,7 @@ internal sealed class BrowserHost : Form {
         else if (action == "we_quota") {
           weQuotaEnabled = weMode;
           if (!weMode || !WeQuotaReader.OfficialPage(core.Source)) { Send(new { type = "we_quota", quota = new { status = "wrong_origin" } }); return; }
-          string observed = await core.ExecuteScriptAsync("(() => {\n      if (location.origin !== 'https://my.te.eg' || !location.pathname.startsWith('/echannel/'))\n        return {status:'wrong_origin'};\n      const visible = e => !!(e && e.getClientRects().length && getComputedStyle(e).visibility !== 'hidden');\n      if ([...document.querySelectorAll('input[type=password]')].some(visible)) return {status:'login_required'};\n      return {status:'not_ready'};\n    })()");
+          string observed = await core.ExecuteScriptAsync(WeQuotaReader.Script);
           string resultText = observed;
           Send(new { type = "we_quota", quota = new JavaScriptSerializer().DeserializeObject(resultText) });
         }
