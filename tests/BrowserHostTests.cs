@@ -53,7 +53,7 @@ public sealed class BrowserHostTests : IDisposable {
   JsonNode Open(params string[] options) {
     host = Start(new[] { "--profile", folder + "/profile", "--downloads", folder + "/downloads" }.Concat(options).ToArray());
     new Thread(() => { for (string line; (line = host.StandardOutput.ReadLine()) != null;) events.Add(JsonNode.Parse(line)); }) { IsBackground = true }.Start();
-    return Next("ready");
+    return Next();
   }
 
   void Send(string command) { host.StandardInput.WriteLine(command); }
@@ -94,11 +94,17 @@ public sealed class BrowserHostTests : IDisposable {
   [Theory, InlineData(true), InlineData(false)]
   public void StartsEmbeddedAndEndsOnCloseOrEndOfInput(bool closeCommand) {
     JsonNode ready = Open("--parent", "77", "--offscreen", "1");
+    Assert.Equal("ready", (string)ready["type"]);
     Assert.Equal(77, (long)ready["parentHandle"]);
     Assert.True(Directory.Exists(folder + "/profile") && Directory.Exists(folder + "/downloads"));
     if (closeCommand) Send("{\"action\":\"close\"}"); else host.StandardInput.Close();
     Assert.True(host.WaitForExit(20000));
     Assert.Equal(0, host.ExitCode);
+  }
+
+  [Fact]
+  public void ReportsARuntimeThatCannotStart() {
+    Assert.Equal("runtime_initialization_failed", (string)Open("--profile", "/proc/no-profile")["reason"]);
   }
 
   [Fact]
@@ -163,7 +169,7 @@ public sealed class BrowserHostTests : IDisposable {
   }
 
   [Fact]
-  public void CapturesThePageAtTheSizeGiven() {
+  public void CapturesThePageAtTheSizeGivenOrFails() {
     Open();
     Send("{\"action\":\"resize\",\"width\":300,\"height\":120}");
     Send("{\"action\":\"capture\",\"path\":\"" + folder + "/page.png\"}");
@@ -171,6 +177,8 @@ public sealed class BrowserHostTests : IDisposable {
     byte[] png = File.ReadAllBytes(folder + "/page.png");
     Assert.Equal("PNG", Encoding.ASCII.GetString(png, 1, 3));
     Assert.Equal(new[] { 300, 120 }, new[] { png[19] + (png[18] << 8), png[23] + (png[22] << 8) });
+    Send("{\"action\":\"capture\",\"path\":\"" + folder + "/missing/page.png\"}");
+    Assert.Equal("browser_command_failed", (string)Next("browser_error")["reason"]);
   }
 
   [Fact]
