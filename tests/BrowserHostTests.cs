@@ -64,8 +64,10 @@ public sealed class BrowserHostTests : IDisposable {
     throw new TimeoutException("no " + type + " event");
   }
 
+  void Go(string url) { Send("{\"action\":\"navigate\",\"url\":\"" + url + "\"}"); }
+
   JsonNode Navigate(string url) {
-    Send("{\"action\":\"navigate\",\"url\":\"" + url + "\"}");
+    Go(url);
     return Next("navigation");
   }
 
@@ -110,8 +112,8 @@ public sealed class BrowserHostTests : IDisposable {
   [Fact]
   public void NavigatesWebPagesOnly() {
     Open();
-    Send("{\"action\":\"navigate\",\"url\":\"file:///etc/passwd\"}");
-    Send("{\"action\":\"navigate\",\"url\":\"" + Site + "a\"}");
+    Go("file:///etc/passwd");
+    Go(Site + "a");
     JsonNode loading = Next();
     Assert.Equal(new[] { "loading", Site + "a" }, new[] { (string)loading["type"], (string)loading["url"] });
     Assert.False((bool)Next("history")["canBack"]);
@@ -138,7 +140,7 @@ public sealed class BrowserHostTests : IDisposable {
     Send("{\"action\":\"reload\"}");
     Assert.Equal(Site + "b", (string)Next("loading")["url"]);
     Assert.True((bool)Next("navigation")["success"]);
-    Send("{\"action\":\"navigate\",\"url\":\"" + Site + "slow\"}");
+    Go(Site + "slow");
     Next("loading");
     Send("{\"action\":\"stop\"}");
     JsonNode stopped = Next("navigation");
@@ -150,11 +152,11 @@ public sealed class BrowserHostTests : IDisposable {
   public void GuardsSchemesAndSafetyFilter() {
     Open();
     Send("{\"action\":\"safety_filter\",\"enabled\":true,\"domains\":[\"Blocked.test\"]}");
-    Send("{\"action\":\"navigate\",\"url\":\"http://www.blocked.test/\"}");
+    Go("http://www.blocked.test/");
     Next("safety_blocked");
-    Send("{\"action\":\"navigate\",\"url\":\"" + Site + "go?to=" + Uri.EscapeDataString("magnet:?xt=urn:btih:1") + "\"}");
+    Go(Site + "go?to=" + Uri.EscapeDataString("magnet:?xt=urn:btih:1"));
     Assert.Equal("magnet:?xt=urn:btih:1", (string)Next("torrent")["url"]);
-    Send("{\"action\":\"navigate\",\"url\":\"" + Site + "go?to=" + Uri.EscapeDataString("file:///etc/passwd") + "\"}");
+    Go(Site + "go?to=" + Uri.EscapeDataString("file:///etc/passwd"));
     Next("blocked_scheme");
   }
 
@@ -186,12 +188,12 @@ public sealed class BrowserHostTests : IDisposable {
     Open("--service", "we");
     Send("{\"action\":\"we_quota\"}");
     Assert.Equal("wrong_origin", (string)Next("we_quota")["quota"]["status"]);
-    Send("{\"action\":\"navigate\",\"url\":\"" + Site + "a\"}");
-    Send("{\"action\":\"navigate\",\"url\":\"https://my.te.eg/echannel/home\"}");
+    Go(Site + "a");
+    Go("https://my.te.eg/echannel/home");
     Assert.Equal("https://my.te.eg/echannel/home", (string)Next("loading")["url"]);
     Assert.True((bool)Next("navigation")["success"]);
     Send("{\"action\":\"we_quota\"}");
-    Send("{\"action\":\"navigate\",\"url\":\"https://my.te.eg/echannel/api/queryFreeUnit\"}");
+    Go("https://my.te.eg/echannel/api/queryFreeUnit");
     JsonNode unit = Next("we_quota_response")["quota"]["body"][0];
     Assert.Equal("freeUnitType measureUnit total used remain", string.Join(" ", unit.AsObject().Select(field => field.Key)));
     Assert.Equal("140", (string)unit["total"]);
@@ -201,7 +203,7 @@ public sealed class BrowserHostTests : IDisposable {
   public void DownloadsGoToTheManagerOrTheDownloadsFolder() {
     Open();
     foreach (string reply in new[] { "true", "false", null }) {
-      Send("{\"action\":\"navigate\",\"url\":\"" + Site + "file.bin\"}");
+      Go(Site + "file.bin");
       JsonNode offer = Next("download");
       Assert.Equal("data.bin", (string)offer["filename"]);
       if (reply != null) Send("{\"action\":\"download_reply\",\"id\":\"" + offer["id"] + "\",\"accepted\":" + reply + "}");
