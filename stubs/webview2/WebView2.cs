@@ -170,16 +170,17 @@ namespace Microsoft.Web.WebView2.Core {
           bool attachment = (int)response.StatusCode < 300 && disposition.StartsWith("attachment", StringComparison.OrdinalIgnoreCase);
           var body = new MemoryStream();
           if (!attachment) using (response) await response.GetResponseStream().CopyToAsync(body);
+          byte[] page = body.ToArray();
           if (id != load) return;
           WebResourceResponseReceived?.Invoke(this, new CoreWebView2WebResourceResponseReceivedEventArgs {
             Request = new CoreWebView2WebResourceRequest { Uri = uri },
             Response = new CoreWebView2WebResourceResponseView { StatusCode = (int)response.StatusCode,
-              Content = attachment ? Task.FromException<Stream>(new InvalidOperationException("A download's content is not kept.")) : Task.FromResult<Stream>(new MemoryStream(body.ToArray())) } });
+              Content = attachment ? Task.FromException<Stream>(new InvalidOperationException("A download's content is not kept.")) : Task.FromResult<Stream>(new MemoryStream(page)) } });
           string location = response.Headers["Location"];
           if ((int)response.StatusCode / 100 == 3 && location != null) { uri = new Uri(new Uri(uri), location).AbsoluteUri; continue; }
           if ((int)response.StatusCode >= 400) { Completed(false, CoreWebView2WebErrorStatus.ErrorHttpInvalidServerResponse); return; }
           if (!attachment) {
-            Match title = Regex.Match(Encoding.UTF8.GetString(body.ToArray()), "<title[^>]*>([^<]*)</title>", RegexOptions.IgnoreCase);
+            Match title = Regex.Match(Encoding.UTF8.GetString(page), "<title[^>]*>([^<]*)</title>", RegexOptions.IgnoreCase);
             Commit(uri, title.Success ? WebUtility.HtmlDecode(title.Groups[1].Value).Trim() : "", entry);
             return;
           }
