@@ -171,7 +171,7 @@ namespace Microsoft.Web.WebView2.Core {
           var body = new MemoryStream();
           if (!attachment) using (response) await response.GetResponseStream().CopyToAsync(body);
           byte[] page = body.ToArray();
-          if (id != load) return;
+          if (id != load) { response.Close(); return; }
           WebResourceResponseReceived?.Invoke(this, new CoreWebView2WebResourceResponseReceivedEventArgs {
             Request = new CoreWebView2WebResourceRequest { Uri = uri },
             Response = new CoreWebView2WebResourceResponseView { StatusCode = (int)response.StatusCode,
