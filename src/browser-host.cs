@@ -261,8 +261,7 @@ internal sealed class BrowserHost : Form {
           weQuotaEnabled = weMode;
           if (!weMode || !WeQuotaReader.OfficialPage(core.Source)) { Send(new { type = "we_quota", quota = new { status = "wrong_origin" } }); return; }
           string observed = await core.ExecuteScriptAsync(WeQuotaReader.Script);
-          string resultText = observed;
-          Send(new { type = "we_quota", quota = new JavaScriptSerializer().DeserializeObject(resultText) });
+          Send(new { type = "we_quota", quota = new JavaScriptSerializer().DeserializeObject(observed) });
         }
         else if (action == "capture") {
           string path = Field(command, "path");
